@@ -30,7 +30,7 @@ namespace Ixrirel
     {
       var uri = request.RequestUri.AbsoluteUri;
       var path = request.Method == HttpMethod.Get && uri.StartsWith( address ) ? Path.Combine( folder, uri.Substring( address.Length ) ) : null;
-      var response = new HttpResponseMessage( HttpStatusCode.NotFound ) { RequestMessage = request };
+      var response = new HttpResponseMessage( HttpStatusCode.NotFound ) { RequestMessage = request, Content = new ByteArrayContent( new byte[ 0 ] ) };
       if ( path == null || !File.Exists( path ) ) return Task.FromResult( response );
       var bytes = File.ReadAllBytes( path );
       long from = request.Headers.Range == null ? 0 : request.Headers.Range.Ranges.First().From.Value;
