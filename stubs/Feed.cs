@@ -50,7 +50,7 @@ namespace Ixrirel
     }
 
     /// <summary>
-    /// Copies each file under files to blobs/<sha256> and writes channel/manifest.json listing them.
+    /// Copies each file under files to blobs/, named by its sha256, and writes channel/manifest.json listing them.
     /// </summary>
     public static void Publish( string feed, string files, string channel, long sequence, string key = Key )
     {
