@@ -33,15 +33,16 @@ namespace Ixrirel
       var response = new HttpResponseMessage( HttpStatusCode.NotFound ) { RequestMessage = request, Content = new ByteArrayContent( new byte[ 0 ] ) };
       if ( path == null || !File.Exists( path ) ) return Task.FromResult( response );
       var bytes = File.ReadAllBytes( path );
-      long from = request.Headers.Range == null ? 0 : request.Headers.Range.Ranges.First().From.Value;
-      if ( from >= bytes.Length && request.Headers.Range != null )
+      var range = request.Headers.Range;
+      long from = range == null ? 0 : range.Ranges.First().From.Value;
+      if ( range != null && from >= bytes.Length )
       {
         response.StatusCode = HttpStatusCode.RequestedRangeNotSatisfiable;
         return Task.FromResult( response );
       }
       response.Content = new ByteArrayContent( bytes, (int) from, bytes.Length - (int) from );
       response.StatusCode = HttpStatusCode.OK;
-      if ( request.Headers.Range != null )
+      if ( range != null )
       {
         response.StatusCode = HttpStatusCode.PartialContent;
         response.Content.Headers.ContentRange = new ContentRangeHeaderValue( from, bytes.Length - 1, bytes.Length );
