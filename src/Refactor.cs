@@ -41,7 +41,7 @@ public sealed class Engine {
     public FileStream Lock() { return new FileStream(Work("update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None); }
     /// <summary>
     /// Undoes changes already started by an unfinished journal, newest first; a journal whose id
-    /// matches the receipt already completed and is only deleted.
+    /// matches the receipt already completed and is only deleted. The journal's backups go with it.
     /// </summary>
     public void Recover() {
         string journal = Work("journal.json");
@@ -49,8 +49,8 @@ public sealed class Engine {
         Journal j = Disk.Read<Journal>(journal);
         Guid unused;
         if (!Guid.TryParseExact(j.id, "N", out unused)) throw new InvalidDataException("Jurnal invalid.");
-        string receipt = Work("installed.json");
-        if (File.Exists(receipt) && Disk.Read<Receipt>(receipt).id == j.id) { File.Delete(journal); return; }
+        string receipt = Work("installed.json"), backups = Work("backups/" + j.id);
+        if (File.Exists(receipt) && Disk.Read<Receipt>(receipt).id == j.id) { File.Delete(journal); if (Directory.Exists(backups)) Directory.Delete(backups, true); return; }
         // started counts changes whose install may have begun, so only indexes below it need
         // undoing.
         if (j.started < 0 || j.started > j.changes.Length) throw new InvalidDataException("Jurnal incomplet.");
@@ -71,7 +71,7 @@ public sealed class Engine {
                 throw new IOException("Copie de siguranță invalidă: " + backup);
             InstallCopy(backup, dest, j.id);
         }
-        File.Delete(journal);
+        File.Delete(journal); if (Directory.Exists(backups)) Directory.Delete(backups, true);
     }
     /// <summary>
     /// The temp file sits in the destination folder so that File.Replace or File.Move stays on one
@@ -187,7 +187,7 @@ public sealed class Engine {
             }
             Disk.Atomic(receipt, Disk.Encode(new Receipt { id = j.id, signed = signed }));
         } catch { Recover(); throw; }
-        // With the receipt matching the journal id, this only deletes the journal.
+        // With the receipt matching the journal id, this only deletes the journal and its backups.
         Recover();
         foreach (Entry e in changes) { string part = Work("download/" + e.sha256 + ".part"); if (File.Exists(part)) File.Delete(part); }
         return catalog.sequence;

@@ -76,6 +76,7 @@ namespace Ixrirel
       Put( game, "pack/root.pak", "changed" );
       await Game( feed, game, state, clean ).Update( x => { }, CancellationToken.None );
       Assert.Equal( "root", Text( game, "pack/root.pak" ) );
+      Assert.Empty( Directory.GetDirectories( Path.Combine( state, "backups" ) ) );
     }
 
     [Fact]
@@ -94,6 +95,7 @@ namespace Ixrirel
       Assert.Equal( "old client", Text( game, Exe ) );
       Assert.Equal( "old root", Text( game, "pack/root.pak" ) );
       Assert.False( File.Exists( Path.Combine( state, "journal.json" ) ) );
+      Assert.Empty( Directory.GetDirectories( Path.Combine( state, "backups" ) ) );
     }
 
     [Fact]
