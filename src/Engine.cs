@@ -4,18 +4,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
-using System.Windows.Shapes;
-using Path = System.IO.Path;
-using System.Windows.Threading;
-using System.Web.Script.Serialization;
 
 namespace Ixrirel {
 public sealed class Step { public string phase, file; public long current, size, done, total; public double speed; }
