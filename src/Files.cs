@@ -150,7 +150,7 @@ public static class Layout {
     /// Per-install state folder: the first 24 hex chars of the SHA-256 of the upper-cased full
     /// path, so case or trailing separator differences map to one folder.
     /// </summary>
-    public static string Home(string game) { string full = Path.GetFullPath(game).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant(); string id; using (SHA256 h = SHA256.Create()) id = Disk.Hex(h.ComputeHash(Disk.Utf8.GetBytes(full))).Substring(0, 24); string path = Disk.Safe(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixrirel2" + "/Launcher/" + id); Directory.CreateDirectory(path); return path; }
+    public static string Home(string game) { string full = Path.GetFullPath(game).TrimEnd(Path.DirectorySeparatorChar).ToUpperInvariant(); string id; using (SHA256 h = SHA256.Create()) id = Disk.Hex(h.ComputeHash(Disk.Utf8.GetBytes(full))).Substring(0, 24); string path = Disk.Safe(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Ixrirel2/Launcher/" + id); Directory.CreateDirectory(path); return path; }
     /// <summary>
     /// If another process creates the default config at the same moment, its copy is kept.
     /// </summary>
